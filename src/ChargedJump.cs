@@ -46,6 +46,7 @@ namespace ChargedJumpMod
         private IServerNetworkChannel? serverChannel;
         private ICoreServerAPI? serverApi;
         private const string ChargeAnimCode = "chargingjump"; // animation code to play while charging
+        private const string HotKeyCode = "sneakjump";
         // store the game-tick listener id so we can unregister it on dispose
         private int tickListenerId = -1;
 
@@ -69,7 +70,7 @@ namespace ChargedJumpMod
             // Client channel to send start/stop notifications for animations
             clientChannel = api.Network.GetChannel(ChannelName)
                 .SetMessageHandler<ChargeAnimPacket>(OnServerMessage);
-            clientApi.Input.RegisterHotKey("sneakjump", "Charge Jump", GlKeys.Space, HotkeyType.HelpAndOverlays);
+            clientApi.Input.RegisterHotKey(HotKeyCode, "Charge Jump", GlKeys.Space, HotkeyType.MovementControls);
             // Listen for input events
             clientApi.Event.KeyDown += OnKeyDown;
             clientApi.Event.KeyUp += OnKeyUp;
@@ -194,8 +195,8 @@ namespace ChargedJumpMod
         private void OnKeyDown(KeyEvent e)
         {
             // The sneak check only runs on key-down, so releasing sneak mid-charge does not cancel
-            // the jump; only releasing Space ends it.
-            if (e.KeyCode == (int)GlKeys.Space && clientApi.World.Player.Entity.Controls.Sneak)
+            // the jump; only releasing the hotkey ends it.
+            if (e.KeyCode == (int)clientApi.Input.HotKeys[HotKeyCode] && clientApi.World.Player.Entity.Controls.Sneak)
             {
                 var player = clientApi.World.Player.Entity;
                 // Charging can only start when vertical motion is exactly zero, which stands in
@@ -203,7 +204,7 @@ namespace ChargedJumpMod
                 // start a charge.
                 if (player != null && player.Pos.Motion.Y == 0)
                 {
-                    // Key-repeat sends more key-down events while Space is held, and this guard
+                    // Key-repeat sends more key-down events while the hotkey is held, and this guard
                     // keeps them from restarting the animation or sending duplicate start packets.
                     if (!isChargingJump)
                     {
@@ -228,7 +229,7 @@ namespace ChargedJumpMod
 
         private void OnKeyUp(KeyEvent e)
         {
-            if (e.KeyCode == (int)GlKeys.Space)
+            if (e.KeyCode == (int)clientApi.Input.HotKeys[HotKeyCode])
             {
                 if (isChargingJump)
                 {
@@ -246,7 +247,7 @@ namespace ChargedJumpMod
                         clientApi.World.Logger.Warning("Failed to send charge-stop packet: " + ex.Message);
                     }
                 }
-                // The flag and charge are reset on every Space release, even when no charge was in
+                // The flag and charge are reset on every hotkey release, even when no charge was in
                 // progress, so a stray release always leaves the state idle.
                 isChargingJump = false;
                 charge = 0.0f;

@@ -20,12 +20,13 @@ namespace Vintagestory.API.Client
 
     public enum GlKeys
     {
-        Space
+        Space,
+        J
     }
 
     public enum HotkeyType
     {
-        HelpAndOverlays
+        MovementControls
     }
 
     public class KeyEvent

@@ -40,12 +40,12 @@ namespace ChargedJumpMod.Tests
         }
 
         // Holds Space for the given ticks and releases it, returning the vertical motion after.
-        private double Jump(int ticks, bool sneak = true)
+        private double Jump(int ticks, bool sneak = true, GlKeys key = GlKeys.Space)
         {
             Player.Controls.Sneak = sneak;
-            client.Event.PressKey(GlKeys.Space);
+            client.Event.PressKey(key);
             for (int i = 0; i < ticks; i++) client.Event.Tick();
-            client.Event.ReleaseKey(GlKeys.Space);
+            client.Event.ReleaseKey(key);
             return Player.Pos.Motion.Y;
         }
 
@@ -100,6 +100,16 @@ namespace ChargedJumpMod.Tests
             Assert.Equal(0.11, Jump(10), 4);
             Player.Pos.Motion.Y = 0;
             Assert.Equal(0.23, Jump(100), 4);
+        }
+
+        [Fact]
+        public void ChargedJumpFollowsTheReboundHotkey()
+        {
+            Start();
+            client.Input.HotKeys["sneakjump"] = GlKeys.J;
+
+            Assert.Equal(0, Jump(10));
+            Assert.Equal(0.11, Jump(10, key: GlKeys.J), 4);
         }
 
         [Fact]
