@@ -39,7 +39,8 @@ namespace ChargedJumpMod.Tests
             serverPlayer = server.Join(client);
         }
 
-        // Holds Space for the given ticks and releases it, returning the vertical motion after.
+        // Holds the key (Space by default) for the given ticks and releases it, returning the vertical
+        // motion after.
         private double Jump(int ticks, bool sneak = true, GlKeys key = GlKeys.Space)
         {
             Player.Controls.Sneak = sneak;
