@@ -95,7 +95,7 @@ namespace ChargedJumpMod
         /// players see the charge pose. Any exception is logged so that a bad packet cannot break
         /// the handler.
         /// </summary>
-        private void OnClientChargePacket(Vintagestory.API.Common.IPlayer fromPlayer, ChargeAnimPacket packet)
+        private void OnClientChargePacket(IPlayer fromPlayer, ChargeAnimPacket packet)
         {
             // Packets come from clients, so a missing player, entity or animation manager is
             // dropped instead of throwing.
